@@ -1,0 +1,28 @@
+using System;
+using System.CodeDom.Compiler;
+using System.ServiceModel;
+
+[GeneratedCode("System.ServiceModel", "3.1.0.0")]
+[ServiceContract(Namespace = "http://ZOOMIdx.Server", ConfigurationName = "IMonitorFileCB")]
+public interface IMonitorFileCB
+{
+    [OperationContract(Action = "http://ZOOMIdx.Server/IMonitorFileCB/Start", ReplyAction = "http://ZOOMIdx.Server/IMonitorFileCB/StartResponse")]
+    void Start();
+
+    [OperationContract(Action = "http://ZOOMIdx.Server/IMonitorFileCB/End", ReplyAction = "http://ZOOMIdx.Server/IMonitorFileCB/EndResponse")]
+    void End();
+}
+
+[ServiceContract(Namespace = "http://ZOOM.ViewModel", ConfigurationName = "ISeekAFileCB")]
+[GeneratedCode("System.ServiceModel", "3.1.0.0")]
+public interface ISeekAFileCB
+{
+    [OperationContract(Action = "http://ZOOM.ViewModel/ISeekAFileCB/AddTVPPTItemViewModel", ReplyAction = "http://ZOOM.ViewModel/ISeekAFileCB/AddTVPPTItemViewModelResponse")]
+    void AddTVPPTItemViewModel(string fullname, int id, int countSlides);
+
+    [OperationContract(Action = "http://ZOOM.ViewModel/ISeekAFileCB/DelTVPPTItemViewModel", ReplyAction = "http://ZOOM.ViewModel/ISeekAFileCB/DelTVPPTItemViewModelResponse")]
+    void DelTVPPTItemViewModel(string fullname, int id);
+
+    [OperationContract(Action = "http://ZOOM.ViewModel/ISeekAFileCB/RenameTVPPTItemViewModel", ReplyAction = "http://ZOOM.ViewModel/ISeekAFileCB/RenameTVPPTItemViewModelResponse")]
+    void RenameTVPPTItemViewModel(string OldName, string NewName);
+}
