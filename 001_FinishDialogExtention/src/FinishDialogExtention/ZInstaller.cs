@@ -305,11 +305,13 @@ namespace FinishDialogExtention
                 // ZConfig
                 if (File.Exists(NewStartPath))
                 {
-                    // An existing destination file is deleted first because File.Move throws if
-                    // the target already exists.
+                    // An existing destination file is deleted first and a missing destination
+                    // folder is created, because File.Move throws in either case.
+                    if (File.Exists(szZConfigFile))
                     FileSystem.DeleteFile(szZConfigFile,
                         UIOption.OnlyErrorDialogs,
                         RecycleOption.DeletePermanently);
+                    Directory.CreateDirectory(Path.GetDirectoryName(szZConfigFile));
                     File.Move(NewStartPath, szZConfigFile); 
                 }
 
@@ -317,10 +319,12 @@ namespace FinishDialogExtention
                 if (Directory.Exists(OldStartPath))
                 {
                     // The same applies to the Logging folder, since Directory.Move fails if the
-                    // destination exists.
+                    // destination exists or its parent does not.
+                    if (Directory.Exists(szZPathFile))
                     FileSystem.DeleteDirectory(szZPathFile,
                         UIOption.OnlyErrorDialogs,
                         RecycleOption.DeletePermanently);
+                    Directory.CreateDirectory(Path.GetDirectoryName(szZPathFile));
                     Directory.Move(OldStartPath, szZPathFile);
                 }
 
