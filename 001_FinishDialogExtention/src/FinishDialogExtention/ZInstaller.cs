@@ -528,7 +528,7 @@ namespace FinishDialogExtention
     }
 
 
-    class PowerPointHelper
+    public class PowerPointHelper
     {
         public static string InitializeOffice()
         {

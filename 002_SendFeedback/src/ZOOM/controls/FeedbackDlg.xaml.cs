@@ -15,6 +15,7 @@ using System.Windows.Media.Imaging;
 using System.Diagnostics;
 using System.Net.Mail;
 using ZOOM.Common;
+using FinishDialogExtention;
 using System.Management;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms; // To distinguish between WPF and Win32.
