@@ -26,3 +26,42 @@ public interface ISeekAFileCB
     [OperationContract(Action = "http://ZOOM.ViewModel/ISeekAFileCB/RenameTVPPTItemViewModel", ReplyAction = "http://ZOOM.ViewModel/ISeekAFileCB/RenameTVPPTItemViewModelResponse")]
     void RenameTVPPTItemViewModel(string OldName, string NewName);
 }
+
+/// <summary>
+/// Client of the desktop program's ISeekAFileCB endpoint, as App.config names it.
+/// </summary>
+[GeneratedCode("System.ServiceModel", "3.1.0.0")]
+public class SeekAFileCBClient : ClientBase<ISeekAFileCB>, ISeekAFileCB
+{
+    public void AddTVPPTItemViewModel(string fullname, int id, int countSlides)
+    {
+        Channel.AddTVPPTItemViewModel(fullname, id, countSlides);
+    }
+
+    public void DelTVPPTItemViewModel(string fullname, int id)
+    {
+        Channel.DelTVPPTItemViewModel(fullname, id);
+    }
+
+    public void RenameTVPPTItemViewModel(string OldName, string NewName)
+    {
+        Channel.RenameTVPPTItemViewModel(OldName, NewName);
+    }
+}
+
+/// <summary>
+/// Client of the IMonitorFileCB endpoint, as App.config names it.
+/// </summary>
+[GeneratedCode("System.ServiceModel", "3.1.0.0")]
+public class MonitorFileCBClient : ClientBase<IMonitorFileCB>, IMonitorFileCB
+{
+    public void Start()
+    {
+        Channel.Start();
+    }
+
+    public void End()
+    {
+        Channel.End();
+    }
+}

@@ -11,6 +11,13 @@ namespace ZOOMService.Server.Logging
     public static string DebugPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "/ZOOMPPT/logging/debug.txt";
     public static bool EchoEnabled = false;
     public static bool DebugEnabled = false;
+    /// <summary>
+    /// The logging folder is created before the first write.
+    /// </summary>
+    static Log()
+    {
+      Directory.CreateDirectory(Path.GetDirectoryName(EchoPath));
+    }
     public Log()
     {
     }

@@ -71,6 +71,9 @@ namespace ZOOMService.Server.SlideImaging
         {
             if (bInitialized == false)
             {
+                // The images and temp folders are created before the first deck is imaged.
+                Directory.CreateDirectory(Go._currentDir + Go.IndexConfiguration.ImagePath);
+                Directory.CreateDirectory(GetTempFilePath());
                 countUID = dbAccess.GetMaxCounterValue();
                 Log.Echo("PPTImager initialized with counter " + countUID);
                 bInitialized = true;

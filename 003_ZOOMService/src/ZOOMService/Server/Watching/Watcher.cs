@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using ZOOMService.Server.Properties;
 using ZOOMService.Server.Logging;
 using ZOOMService.Server.Indexer;
 using ZOOMService.SlideImaging;
