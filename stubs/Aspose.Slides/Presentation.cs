@@ -160,6 +160,8 @@ namespace Aspose.Slides
             int w = Math.Max(1, (int)Math.Round(width * scaleX));
             int h = Math.Max(1, (int)Math.Round(height * scaleY));
             var bitmap = new Bitmap(w, h);
+            // A new bitmap under libgdiplus has no resolution; a rendered slide has 72 dpi.
+            bitmap.SetResolution(72, 72);
             using (Graphics g = Graphics.FromImage(bitmap))
             using (var font = new Font(FontFamily.GenericSansSerif, 24f * Math.Min(scaleX, scaleY), GraphicsUnit.Pixel))
             {

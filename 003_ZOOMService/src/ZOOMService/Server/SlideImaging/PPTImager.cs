@@ -687,7 +687,8 @@ namespace ZOOMService.Server.SlideImaging
 
             FullsizeImage.Dispose();
 
-            bitmap.Save(Go.ImagePathTemp,
+            // The full path has this host's separators, which the image encoder needs.
+            bitmap.Save(Path.GetFullPath(Go.ImagePathTemp),
                 System.Drawing.Imaging.ImageFormat.Png);
 
             bitmap.Dispose();
