@@ -308,9 +308,9 @@ namespace FinishDialogExtention
                     // An existing destination file is deleted first and a missing destination
                     // folder is created, because File.Move throws in either case.
                     if (File.Exists(szZConfigFile))
-                    FileSystem.DeleteFile(szZConfigFile,
-                        UIOption.OnlyErrorDialogs,
-                        RecycleOption.DeletePermanently);
+                        FileSystem.DeleteFile(szZConfigFile,
+                            UIOption.OnlyErrorDialogs,
+                            RecycleOption.DeletePermanently);
                     Directory.CreateDirectory(Path.GetDirectoryName(szZConfigFile));
                     File.Move(NewStartPath, szZConfigFile); 
                 }
@@ -321,9 +321,9 @@ namespace FinishDialogExtention
                     // The same applies to the Logging folder, since Directory.Move fails if the
                     // destination exists or its parent does not.
                     if (Directory.Exists(szZPathFile))
-                    FileSystem.DeleteDirectory(szZPathFile,
-                        UIOption.OnlyErrorDialogs,
-                        RecycleOption.DeletePermanently);
+                        FileSystem.DeleteDirectory(szZPathFile,
+                            UIOption.OnlyErrorDialogs,
+                            RecycleOption.DeletePermanently);
                     Directory.CreateDirectory(Path.GetDirectoryName(szZPathFile));
                     Directory.Move(OldStartPath, szZPathFile);
                 }
