@@ -83,7 +83,7 @@ namespace ZOOM.Tests
             Assert.Equal("Tester", second.Author);
             Assert.Equal(Uid(first, 1), Uid(second, 0));
             Assert.NotEqual(Uid(second, 0), Uid(second, 1));
-            Assert.True(File.Exists(Image(Uid(second, 0))) && File.Exists(Image(Uid(second, 1))));
+            Assert.NotEqual(File.ReadAllBytes(Image(Uid(second, 0))), File.ReadAllBytes(Image(Uid(second, 1))));
             Assert.Equal("Shared text ", database.GetSlideUIDText(Uid(second, 0)));
             Assert.Contains("Start", DesktopProgram.Told);
             Assert.Contains(folder, Go.IndexConfiguration.Items);
@@ -159,6 +159,7 @@ namespace ZOOM.Tests
             service.Server.Resume();
 
             Indexed(Deck.Write(Path.Combine(service.Watched, "after resume.pptx"), "Seen"));
+            Assert.Null(service.DeckAt(unseen));
         }
 
         [Fact]
