@@ -52,7 +52,7 @@ namespace ZOOMService.Database
         /// </summary>
         public PPTInfo GetPPTFromID(string path)
         {
-            ArrayList decks = Query(Decks + "WHERE PPTPath = @p0", path);
+            ArrayList decks = ReadDecks("WHERE PPTPath = @p0", path);
             return decks.Count > 0 ? (PPTInfo)decks[0] : null;
         }
 
@@ -70,12 +70,12 @@ namespace ZOOMService.Database
         /// </summary>
         public ArrayList GetPPTNamesLike(string folder)
         {
-            return Query(Decks + "WHERE " + UnderFolder, HostFolder(folder));
+            return ReadDecks("WHERE " + UnderFolder, HostFolder(folder));
         }
 
         public ArrayList GetDirtyPPTList()
         {
-            return Query(Decks + "WHERE Dirty = 1");
+            return ReadDecks("WHERE Dirty = 1");
         }
 
         public void UpdatePPTDirty(bool dirty, int pptId)
@@ -334,12 +334,12 @@ namespace ZOOMService.Database
         }
 
         /// <summary>
-        /// Decks as PPTInfo.
+        /// The decks that the where clause selects, as PPTInfo.
         /// </summary>
-        private static ArrayList Query(string sql, params object[] values)
+        private static ArrayList ReadDecks(string where, params object[] values)
         {
             ArrayList decks = new ArrayList();
-            foreach (object[] row in Rows(sql, values))
+            foreach (object[] row in Rows(Decks + where, values))
             {
                 decks.Add(new PPTInfo(Convert.ToInt32(row[0]), Convert.ToInt32(row[1]), (string)row[2], Convert.ToString(row[3]), new DateTime(Convert.ToInt64(row[4]))));
             }
