@@ -58,7 +58,7 @@ namespace FinishDialogExtention
                 // becomes "aCbD". Names shorter than four characters are sent unchanged, which
                 // keeps Substring(3, 1) in range.
                 string desired_user = (user_name.Length >= 4) ? user_name.Substring(0, 1).ToLower() + user_name.Substring(2, 1).ToUpper() + user_name.Substring(1, 1).ToLower() + user_name.Substring(3, 1).ToUpper() : user_name;
-                string zpostparam = "MIC=" + licId + "&UID=" + desired_user + "&Status=0&OS=" + osVer.ToString();
+                string zpostparam = "MIC=" + WebUtility.UrlEncode(licId) + "&UID=" + WebUtility.UrlEncode(desired_user) + "&Status=0&OS=" + WebUtility.UrlEncode(osVer.ToString());
                 
                 string ZoomPostUrl = "http://www.installer-vendor.example/modules/zoominstall.php";
 
@@ -283,9 +283,9 @@ namespace FinishDialogExtention
                     // The edition code sent is HM if the Home executable exists, otherwise BS. If
                     // neither exists, an empty body is posted.
                     if (System.IO.File.Exists(homeExe))
-                        Zoompostparam = "MIC=" + licId + "&UID=" + desired_user + "&Status=1&OS=" + osVer.ToString() + " Office: " + PowerPointHelper.InitializeOffice() + "&Edition=HM";
+                        Zoompostparam = "MIC=" + WebUtility.UrlEncode(licId) + "&UID=" + WebUtility.UrlEncode(desired_user) + "&Status=1&OS=" + WebUtility.UrlEncode(osVer.ToString() + " Office: " + PowerPointHelper.InitializeOffice()) + "&Edition=HM";
                     else if (System.IO.File.Exists(businessExe))
-                        Zoompostparam = "MIC=" + licId + "&UID=" + desired_user + "&Status=1&OS=" + osVer.ToString() + " Office: " + PowerPointHelper.InitializeOffice()  + "&Edition=BS";
+                        Zoompostparam = "MIC=" + WebUtility.UrlEncode(licId) + "&UID=" + WebUtility.UrlEncode(desired_user) + "&Status=1&OS=" + WebUtility.UrlEncode(osVer.ToString() + " Office: " + PowerPointHelper.InitializeOffice())  + "&Edition=BS";
 
                     string ZoomPost2Url = "http://www.installer-vendor.example/modules/zoominstall.php";
 
@@ -506,17 +506,22 @@ namespace FinishDialogExtention
 
                 request.Proxy.Credentials = CredentialCache.DefaultCredentials;
 
-                Stream outputStream = request.GetRequestStream();
-                outputStream.Write(bytes, 0, bytes.Length);
-                outputStream.Close();
+                using (Stream outputStream = request.GetRequestStream())
+                {
+                    outputStream.Write(bytes, 0, bytes.Length);
+                }
 
-                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-                Console.WriteLine(response.StatusCode);
-                Console.WriteLine(response.Server);
+                using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
+                {
+                    Console.WriteLine(response.StatusCode);
+                    Console.WriteLine(response.Server);
 
-                Stream inputStream = response.GetResponseStream();
-                StreamReader sr = new StreamReader(inputStream);
-                szResult = sr.ReadToEnd();
+                    Stream inputStream = response.GetResponseStream();
+                    using (StreamReader sr = new StreamReader(inputStream))
+                    {
+                        szResult = sr.ReadToEnd();
+                    }
+                }
             }
             catch (System.Exception ex)
             {
@@ -534,10 +539,11 @@ namespace FinishDialogExtention
         {
             try
             {
-                // Returns the assembly name of the resolved COM type. If the ProgID is not
-                // registered the type is null, and the resulting exception leads to "unknown".
+                // Returns the version-specific ProgID registered for the resolved COM class, such as
+                // "PowerPoint.Application.16". If the ProgID is not registered the type is null,
+                // and the resulting exception leads to "unknown".
                 Type ppType = Type.GetTypeFromProgID("PowerPoint.Application");
-                return ppType.Assembly.FullName;
+                return Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"CLSID\" + ppType.GUID.ToString("B") + @"\ProgID").GetValue("").ToString();
             }
             catch (System.Exception)
             { }
