@@ -222,8 +222,9 @@ namespace ZOOM.controls
 
 			Rect rect = new Rect();
 			IntPtr hresult = GetWindowRect(pptProc.MainWindowHandle, ref rect);
-			while (hresult == IntPtr.Zero) {
-				hresult = GetWindowRect(pptProc.MainWindowHandle, ref rect);
+			// A process without a main window has no rectangle to copy, so no screenshot is taken.
+			if (hresult == IntPtr.Zero) {
+				return;
 			}
 
 			int width = rect.right - rect.left;
@@ -236,6 +237,7 @@ namespace ZOOM.controls
 			// window also appears in the image. For example, left 100 and right 900 give a width
 			// of 800.
 			graphics.CopyFromScreen(rect.left, rect.top, 0, 0, new System.Drawing.Size(width, height), CopyPixelOperation.SourceCopy);
+			graphics.Dispose();
 
 			string path = FeedbackDlg.GetTempFileName() + ".png";
 			screenshot.Save(path, ImageFormat.Png);
