@@ -99,6 +99,17 @@ namespace ZOOM.Tests
             string[] status = service.Server.GetStatus().Split('_');
 
             Assert.Equal(new[] { "8", Go.IndexConfiguration.Items.Count.ToString(), Go.filesScanned.ToString(), Go.filesFailed.ToString() }, status.Take(4));
+
+            ZOOMService.Server.Logging.Log.EchoEnabled = false;
+            try
+            {
+                service.Server.Reindex(Path.Combine(service.Roaming, "nowhere"));
+                Assert.EndsWith("_Reindexing a folder in zoom service..", service.Server.GetStatus());
+            }
+            finally
+            {
+                ZOOMService.Server.Logging.Log.EchoEnabled = true;
+            }
         }
 
         [Fact]

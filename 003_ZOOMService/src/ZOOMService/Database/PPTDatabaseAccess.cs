@@ -124,7 +124,7 @@ namespace ZOOMService.Database
         /// </summary>
         public void ResetPPTTime(string path)
         {
-            Execute("UPDATE PPT SET LastModified = 0 WHERE PPTPath = @p1 OR " + UnderFolder, path + Path.DirectorySeparatorChar, path);
+            Execute("UPDATE PPT SET LastModified = 0 WHERE PPTPath = @p1 OR " + UnderFolder, path.TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, path);
         }
 
         public void DeletePPTAndSlides(int pptId)

@@ -71,9 +71,9 @@ namespace ZOOMService.Server
         Go.IndexConfiguration.Items.Remove(folder);
         GoInstance.watcher.stopWatcher(folder);
         IndexerQueue.RemoveFolder(folder);
-        // The trailing backslash keeps a sibling such as "C:\Deck2" from matching when "C:\Deck"
-        // is removed.
-        System.Collections.ArrayList pptNames = dbAccess.GetPPTNamesLike(folder + @"\");
+        // The path is made to end in exactly one backslash, which keeps a sibling such as "C:\Deck2"
+        // from matching when "C:\Deck" is removed.
+        System.Collections.ArrayList pptNames = dbAccess.GetPPTNamesLike(folder.TrimEnd('\\') + @"\");
         if (pptNames != null)
         {
           foreach (ZOOMService.Database.PPTInfo pptName in pptNames)
@@ -82,8 +82,10 @@ namespace ZOOMService.Server
           }
         }
       }
-      catch (Exception)
-      {}
+      catch (Exception ex)
+      {
+        Log.Echo("FAIL to Remove Folder\n" + ex.ToString());
+      }
     }
     /// <summary>
     /// Underscore-separated status for clients, e.g. "3_2_40_1_FAIL ..._Service server is open...".
@@ -107,7 +109,10 @@ namespace ZOOMService.Server
       {
         dbAccess.UpdatePPTName(oldFile, newFile);
       }
-      catch (Exception) { }
+      catch (Exception ex)
+      {
+        Log.Echo("FAIL to rename " + oldFile + " to " + newFile + "\n" + ex.ToString());
+      }
     }
     /// <summary>
     /// Resetting the stored time first makes updateDocument see a changed timestamp and re-render
@@ -217,7 +222,8 @@ namespace ZOOMService.Server
         if (officeType == null) officeType = Type.GetTypeFromProgID("PowerPoint.Application.12");
         if (officeType == null) officeType = Type.GetTypeFromProgID("PowerPoint.Application.11");
         if (officeType == null) officeType = Type.GetTypeFromProgID("PowerPoint.Application");
-        return officeType.Assembly.FullName;
+        // The ProgID registered for the class names the version, such as "PowerPoint.Application.15".
+        return Registry.ClassesRoot.OpenSubKey(@"CLSID\" + officeType.GUID.ToString("B") + @"\ProgID").GetValue("").ToString();
       }
       catch (Exception e)
       {
@@ -316,7 +322,9 @@ namespace ZOOMService.Server
             System.Diagnostics.Process.Start(System.IO.Directory.GetParent(Assembly.GetExecutingAssembly().Location) + @"\ZoomIdx", "/S");
         }
         catch (Exception e)
-        { }
+        {
+          Log.Echo("ZoomIdx Error: " + e.Message);
+        }
         watcher.GoAndWatch();
     }
     
@@ -367,7 +375,7 @@ namespace ZOOMService.Server
           case "/U":
           {
             RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-            rk.DeleteValue("ZoomService");
+            rk.DeleteValue("ZoomService", false);
             Console.WriteLine("Zoom Indexer uninstalled.");
             return;
           }

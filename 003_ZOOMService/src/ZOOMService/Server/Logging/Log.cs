@@ -29,9 +29,6 @@ namespace ZOOMService.Server.Logging
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     public static void Echo(object obj)
     {
-      // If the logging is off return from this method
-      if(!EchoEnabled)return;
-		
       // If the passed param is null return from this method
       if(obj == null) return;
 		

@@ -80,7 +80,8 @@ namespace ZOOMService.Server.Watching
         {
             Log.Echo("Starting watchers..." + Go.IndexConfiguration.Items.Count);
 
-            foreach (String item in Go.IndexConfiguration.Items)
+            // A copy is walked, since a client may add or remove a folder through the open host meanwhile.
+            foreach (String item in Go.IndexConfiguration.Items.ToArray())
             {
                 try
                 {
