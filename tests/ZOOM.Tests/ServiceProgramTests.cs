@@ -29,7 +29,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S1_InstallAndUninstallAddAndRemoveTheRunEntry()
+        public void InstallAndUninstallAddAndRemoveTheRunEntry()
         {
             // Mono keeps a key as a folder under the home; Windows always has this one.
             string run = Path.Combine(home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run");
@@ -47,7 +47,7 @@ namespace ZOOM.Tests
         [InlineData("/?")]
         [InlineData("")]
         [InlineData("/x")]
-        public void S2_AnyOtherSwitchPrintsTheHelp(string switches)
+        public void AnyOtherSwitchPrintsTheHelp(string switches)
         {
             Assert.Equal("Command line parameters:\n\t/i\tInstalls the service\n\t/u\tUnInstalls the service\n\t/r\tRun Service\n", Service(switches));
         }
@@ -55,7 +55,7 @@ namespace ZOOM.Tests
         [Theory]
         [InlineData("/s")]
         [InlineData("/r")]
-        public void S3_StartRunsUpToTheSlideLibrarysLicence(string switches)
+        public void StartRunsUpToTheSlideLibrarysLicence(string switches)
         {
             Service(switches);
 
@@ -67,7 +67,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S3_RunDoesNothingWhenIndexingOnlyWithTheApp()
+        public void RunDoesNothingWhenIndexingOnlyWithTheApp()
         {
             Host.Write(Path.Combine(Roaming, "ZOOMPPT/Data/ZConfig.xml"), "<IndexConfig><IndexOnlyWithZoomApp>true</IndexOnlyWithZoomApp></IndexConfig>");
 
@@ -77,7 +77,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S7_TheStartTrimsTheLogToItsLast50000CharactersAndLogsOn()
+        public void TheStartTrimsTheLogToItsLast50000CharactersAndLogsOn()
         {
             Host.Write(Log, new string('a', 10000) + new string('b', 50000));
 

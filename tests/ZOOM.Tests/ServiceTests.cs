@@ -71,7 +71,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S4_AddIndexesTheFolderSharesRepeatedSlidesAndWatchesIt()
+        public void AddIndexesTheFolderSharesRepeatedSlidesAndWatchesIt()
         {
             string folder = Folder("added");
             string deck = Deck.Write(Path.Combine(folder, "second.pptx"), "Shared text", "Beta");
@@ -92,7 +92,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S4_GetStatusReportsStateFoldersFilesAndMessages()
+        public void GetStatusReportsStateFoldersFilesAndMessages()
         {
             Assert.True(Host.Until(() => Go.stateOfService == 8));
 
@@ -113,7 +113,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S4_RenameChangesTheDecksPath()
+        public void RenameChangesTheDecksPath()
         {
             string folder = Folder("renamed by command");
             string old = Deck.Write(Path.Combine(folder, "old.pptx"), "Rename me");
@@ -127,7 +127,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S4_ReindexImagesAFolderAndASingleDeckAgain()
+        public void ReindexImagesAFolderAndASingleDeckAgain()
         {
             string folder = Folder("reindexed");
             string one = Deck.Write(Path.Combine(folder, "one.pptx"), "Reindex one");
@@ -145,7 +145,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S4_RemoveDeletesTheFoldersDecksAndSlides()
+        public void RemoveDeletesTheFoldersDecksAndSlides()
         {
             string folder = Folder("removed");
             string path = Deck.Write(Path.Combine(folder, "gone.pptx"), "Removed one", "Removed two");
@@ -160,7 +160,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S4_SuspendStopsTheWatchersAndResumeStartsThemAgain()
+        public void SuspendStopsTheWatchersAndResumeStartsThemAgain()
         {
             service.Server.Suspend();
             string unseen = Deck.Write(Path.Combine(service.Watched, "while suspended.pptx"), "Unseen");
@@ -174,7 +174,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S4_AddOfAMissingFolderRecordsItAndKeepsItsDecks()
+        public void AddOfAMissingFolderRecordsItAndKeepsItsDecks()
         {
             string missing = Path.Combine(service.Roaming, "missing");
             int deck = database.InsertPPT(Path.Combine(missing, "away.pptx"), "", DateTime.Now, 1, true);
@@ -186,7 +186,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S5_AChangedDeckIsImagedAgain()
+        public void AChangedDeckIsImagedAgain()
         {
             string path = Deck.Write(Path.Combine(service.Watched, "changing.pptx"), "Before the change");
             PPTInfo before = Indexed(path);
@@ -200,7 +200,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S5_ADeletedDeckAndADeletedFolderAreRemoved()
+        public void ADeletedDeckAndADeletedFolderAreRemoved()
         {
             string folder = Path.Combine(service.Watched, "doomed");
             PPTInfo inFolder = Indexed(Deck.Write(Path.Combine(folder, "inside.pptx"), "Doomed inside"));
@@ -215,7 +215,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S5_ARenamedDeckAndARenamedFolderAreRenamed()
+        public void ARenamedDeckAndARenamedFolderAreRenamed()
         {
             string folder = Path.Combine(service.Watched, "old name");
             PPTInfo inFolder = Indexed(Deck.Write(Path.Combine(folder, "inside.pptx"), "Moving inside"));
@@ -231,7 +231,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S5_ARenameByCaseOnlyKeepsTheDeck()
+        public void ARenameByCaseOnlyKeepsTheDeck()
         {
             string folder = Folder("cases");
             string lower = Deck.Write(Path.Combine(folder, "case.pptx"), "Case");
@@ -249,7 +249,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S5_TheFirstPassRemovesDecksDeletedWhileTheServiceWasDown()
+        public void TheFirstPassRemovesDecksDeletedWhileTheServiceWasDown()
         {
             Assert.True(Host.Until(() => Go.stateOfService == 8));
 
@@ -258,7 +258,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S5_AFileThatCannotBeReadIsStoredWithTheFileErrorSlide()
+        public void AFileThatCannotBeReadIsStoredWithTheFileErrorSlide()
         {
             string folder = Folder("unreadable");
             File.WriteAllText(Path.Combine(folder, "old.ppt"), "not a deck");
@@ -277,7 +277,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S5_NoDesktopProgramListeningIsNoError()
+        public void NoDesktopProgramListeningIsNoError()
         {
             service.CloseDesktopProgram();
             try
@@ -294,7 +294,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S5_ASharedUniqueSlideWhoseTextChangesGetsANewOne()
+        public void ASharedUniqueSlideWhoseTextChangesGetsANewOne()
         {
             string folder = Folder("split");
             service.Server.Add(folder);
@@ -314,7 +314,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S5_TheQueueTakesItemsAtItsHeadBeforeThoseAtItsTail()
+        public void TheQueueTakesItemsAtItsHeadBeforeThoseAtItsTail()
         {
             string folder = Folder("queued");
             string[] decks = new[] { "blocker", "tail 1", "tail 2", "head" }.Select(name => Deck.Write(Path.Combine(folder, name + ".pptx"), name)).ToArray();
@@ -332,7 +332,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void S6_ADeckCreatedUnderAWatchedFolderIsIndexed()
+        public void ADeckCreatedUnderAWatchedFolderIsIndexed()
         {
             Indexed(Deck.Write(Path.Combine(service.Watched, "sub", "created.pptx"), "Created"));
         }

@@ -68,7 +68,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void I1_InstallEndsTheServiceAndIndexerProcesses()
+        public void InstallEndsTheServiceAndIndexerProcesses()
         {
             Process service = Host.StartNamed(dir, "ZoomService");
             Process indexer = Host.StartNamed(dir, "ZoomIdx");
@@ -80,7 +80,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void I2_AfterInstallReservesReportsMigratesAndStartsTheEdition()
+        public void AfterInstallReservesReportsMigratesAndStartsTheEdition()
         {
             OldLayout();
             Edition("ZoomBusiness.exe");
@@ -160,7 +160,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void I3_BeforeUninstallEndsTheProcessesAndReports()
+        public void BeforeUninstallEndsTheProcessesAndReports()
         {
             Process service = Host.StartNamed(dir, "ZoomService");
 
@@ -181,7 +181,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void I4_UninstallDeletesTheThreeReservations()
+        public void UninstallDeletesTheThreeReservations()
         {
             Host.Write(Reservations, "http://+:8000/ServiceModelCB/service/ user=\\Everyone\nhttp://+:8001/ServiceModelServer/service/ user=\\Everyone\nhttp://+:8002/MonitorFileCB/service/ user=\\Everyone\nhttp://+:9000/other/ user=\\Everyone\n");
 
@@ -192,7 +192,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void I5_AfterUninstallDeletesTheRoamingAndTheConfiguredDataFolders()
+        public void AfterUninstallDeletesTheRoamingAndTheConfiguredDataFolders()
         {
             Host.Write(Path.Combine(roaming, "ZoomPpt/Data/ZConfig.xml"), "<IndexConfig><DataPath>" + data + "</DataPath></IndexConfig>");
             Host.Write(Path.Combine(data, "ZoomPpt/Images/1.Png"), "image");
@@ -206,7 +206,7 @@ namespace ZOOM.Tests
         }
 
         [Fact]
-        public void I6_HTTPPostReturnsTheTrimmedReplyOrAnError()
+        public void HTTPPostReturnsTheTrimmedReplyOrAnError()
         {
             using (FormListener server = new FormListener("  thanks \r\n"))
             {
