@@ -164,7 +164,7 @@ namespace ZOOMService.Database
         /// Makes this slide the parent of the slides that show the unique slide uid; the others
         /// have it as their parent.
         /// </summary>
-        public void UpdatParenteSlideInfo(int uid, int slideId, int pptId)
+        public void UpdateParentSlideInfo(int uid, int slideId, int pptId)
         {
             Execute("UPDATE Slides SET IsParent = (SlideID = @p1 AND PPTId = @p2) WHERE SlideUID = @p0", uid, slideId, pptId);
         }

@@ -230,12 +230,12 @@ namespace ZOOMService.Server.SlideImaging
                             // stale file with that number.
                             File.Copy(filename, Go._currentDir + Go.IndexConfiguration.ImagePath + @"\" + index + ".Png", true);
                             PPTImager.dbAccess.UpdateSlideInfo(index, sid, slidePos, pid, SlideComments, Notes);
-                            PPTImager.dbAccess.UpdatParenteSlideInfo(index, sid, pid);
+                            PPTImager.dbAccess.UpdateParentSlideInfo(index, sid, pid);
                         }
                         else
                         {
                             PPTImager.dbAccess.UpdateSlideInfo(index, sid, slidePos, pid, SlideComments, Notes);
-                            PPTImager.dbAccess.UpdatParenteSlideInfo(index, sid, pid);
+                            PPTImager.dbAccess.UpdateParentSlideInfo(index, sid, pid);
                             PPTImager.dbAccess.UpdateUIDDirty(index, false);
                             // An existing UID may have lost its PNG on disk; the image is copied
                             // only when it is missing, so an existing image is never replaced by a
@@ -306,12 +306,12 @@ namespace ZOOMService.Server.SlideImaging
                     // InsertSlide is used here, where UpdateSlideInfo is used above, because this
                     // slide has no row for this deck yet.
                     PPTImager.dbAccess.InsertSlide(index, sid, slidePos, pid, SlideComments, Notes);
-                    PPTImager.dbAccess.UpdatParenteSlideInfo(index, sid, pid);
+                    PPTImager.dbAccess.UpdateParentSlideInfo(index, sid, pid);
                 }
                 else
                 {
                     PPTImager.dbAccess.InsertSlide(index, sid, slidePos, pid, SlideComments, Notes);
-                    PPTImager.dbAccess.UpdatParenteSlideInfo(index, sid, pid);
+                    PPTImager.dbAccess.UpdateParentSlideInfo(index, sid, pid);
                     PPTImager.dbAccess.UpdateUIDDirty(index, false);
                     if (File.Exists(Go._currentDir + Go.IndexConfiguration.ImagePath + @"\" + index.ToString() + ".Png") == false)
                         File.Copy(filename, Go._currentDir + Go.IndexConfiguration.ImagePath + @"\" + index + ".Png", true);
