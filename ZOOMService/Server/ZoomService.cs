@@ -317,8 +317,8 @@ namespace ZOOMService.Server
         {
           // Launches ZoomIdx with /S only when no process of that name exists, so restarts do not
           // spawn duplicates.
-          System.Diagnostics.Process[] zsears = System.Diagnostics.Process.GetProcessesByName("ZoomIdx");
-          if (zsears.Length == 0)
+          System.Diagnostics.Process[] zoomIdxProcesses = System.Diagnostics.Process.GetProcessesByName("ZoomIdx");
+          if (zoomIdxProcesses.Length == 0)
             System.Diagnostics.Process.Start(System.IO.Directory.GetParent(Assembly.GetExecutingAssembly().Location) + @"\ZoomIdx", "/S");
         }
         catch (Exception e)

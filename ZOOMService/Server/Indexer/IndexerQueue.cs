@@ -244,16 +244,16 @@ namespace ZOOMService.Server.Indexer
           if (dirty)
           {
             // Let the other clients know about it
-            SeekAFileCBClient test = new SeekAFileCBClient();
+            SeekAFileCBClient proxy = new SeekAFileCBClient();
             try
             {
               // An empty path with zeros tells clients that a pass has finished.
-              test.AddTVPPTItemViewModel("",0,0);
-              test.Close();
+              proxy.AddTVPPTItemViewModel("",0,0);
+              proxy.Close();
             }
             catch (Exception e1)
             {
-              test.Abort();
+              proxy.Abort();
             }
             ZOOMService.Server.Go.stateOfService = 8;
 
@@ -363,15 +363,15 @@ namespace ZOOMService.Server.Indexer
         try
         {
             dbAccess.UpdatePPTName(PPTId, newname);
-            SeekAFileCBClient test = new SeekAFileCBClient();
+            SeekAFileCBClient proxy = new SeekAFileCBClient();
             try
             {
-                test.RenameTVPPTItemViewModel(oldname, newname);
-                test.Close();
+                proxy.RenameTVPPTItemViewModel(oldname, newname);
+                proxy.Close();
             }
             catch (Exception e1)
             {
-                test.Abort();
+                proxy.Abort();
             }
         }
         catch { }
@@ -382,21 +382,21 @@ namespace ZOOMService.Server.Indexer
         dbAccess.UpdatePPTNames(oldname, newname);
         try
         {
-            SeekAFileCBClient test = new SeekAFileCBClient();
+            SeekAFileCBClient proxy = new SeekAFileCBClient();
             try
             {
-                test.RenameTVPPTItemViewModel(oldname, newname);
-                test.Close();
+                proxy.RenameTVPPTItemViewModel(oldname, newname);
+                proxy.Close();
             }
             catch (Exception e1)
             {
-                test.Abort();
+                proxy.Abort();
             }
         }
         catch { }
     }
 
-    private static void addDocument(FileInfo fi, int returnVal)
+    private static void addDocument(FileInfo fi, int pptId)
     {
         // Empty files, often still being written, are skipped without notifying clients.
         if (fi.Length == 0) return;
@@ -410,15 +410,15 @@ namespace ZOOMService.Server.Indexer
           try
           {
               // Let the other clients know about it
-              SeekAFileCBClient test = new SeekAFileCBClient();
+              SeekAFileCBClient proxy = new SeekAFileCBClient();
               try
               {
-                  test.AddTVPPTItemViewModel("PowerpointActive",0,0);
-                  test.Close();
+                  proxy.AddTVPPTItemViewModel("PowerpointActive",0,0);
+                  proxy.Close();
               }
               catch (Exception e1)
               {
-                  test.Abort();
+                  proxy.Abort();
               }
           }
           catch { }
@@ -427,37 +427,37 @@ namespace ZOOMService.Server.Indexer
       try
       {
           // Let the other clients know about it
-          SeekAFileCBClient test = new SeekAFileCBClient();
+          SeekAFileCBClient proxy = new SeekAFileCBClient();
           try
           {
-              test.AddTVPPTItemViewModel(fi.FullName,0,0);
-              test.Close();
+              proxy.AddTVPPTItemViewModel(fi.FullName,0,0);
+              proxy.Close();
           }
           catch (Exception e1)
           {
-              test.Abort();
+              proxy.Abort();
           }
       }
       catch { }
       try
       {
           // A zero id asks the imager for a new row; a positive id re-renders that row.
-          PPTInfo pptInfo = pptImager.pptThumbnail(fi, returnVal);
+          PPTInfo pptInfo = pptImager.pptThumbnail(fi, pptId);
         if (pptInfo != null)
         {
             try
             {
               Logging.Log.Echo("Imaging <file>." + fi.Extension + " took (" + (DateTime.Now - d) + ")\n");
               // Let the other clients know about it
-              SeekAFileCBClient test = new SeekAFileCBClient();
+              SeekAFileCBClient proxy = new SeekAFileCBClient();
               try
               {
-                  test.AddTVPPTItemViewModel(pptInfo.PPTPath, pptInfo.PPTId, pptInfo.SlideCount);
-                  test.Close();
+                  proxy.AddTVPPTItemViewModel(pptInfo.PPTPath, pptInfo.PPTId, pptInfo.SlideCount);
+                  proxy.Close();
               }
               catch (Exception e1)
               {
-                  test.Abort();
+                  proxy.Abort();
               }
             }
             catch { }
@@ -469,15 +469,15 @@ namespace ZOOMService.Server.Indexer
           try
           {
               // Let the other clients know about it
-              SeekAFileCBClient test = new SeekAFileCBClient();
+              SeekAFileCBClient proxy = new SeekAFileCBClient();
               try
               {
-                  test.AddTVPPTItemViewModel("",0,0);
-                  test.Close();
+                  proxy.AddTVPPTItemViewModel("",0,0);
+                  proxy.Close();
               }
               catch (Exception e1)
               {
-                  test.Abort();
+                  proxy.Abort();
               }
           }
           catch { }
@@ -500,15 +500,15 @@ namespace ZOOMService.Server.Indexer
       try
       {
           // Let the other clients know about it
-          SeekAFileCBClient test = new SeekAFileCBClient();
+          SeekAFileCBClient proxy = new SeekAFileCBClient();
           try
           {
-              test.AddTVPPTItemViewModel(directoryName,0,0);
-              test.Close();
+              proxy.AddTVPPTItemViewModel(directoryName,0,0);
+              proxy.Close();
           }
           catch (Exception e1)
           {
-              test.Abort();
+              proxy.Abort();
           }
       }
       catch { }

@@ -68,9 +68,9 @@ namespace ZOOMService.Server.Indexer
       }
       if (subDirs != null)
       {
-        foreach (string file in subDirs)
+        foreach (string subDir in subDirs)
         {
-          WalkDirectoryTree(file, bTop);
+          WalkDirectoryTree(subDir, bTop);
         }
       }
     }

@@ -82,26 +82,23 @@ namespace ZOOMService.Server.SlideImaging
 
         public int AddPPTToDBDummy(string filename, string author, DateTime modified, int count)
         {
-            int returnVal = 0;
-
-            returnVal = PPTImager.dbAccess.InsertPPT(filename, author, modified, count, false);
-            return (returnVal);
+            return PPTImager.dbAccess.InsertPPT(filename, author, modified, count, false);
         }
 
-        public PPTInfo AddPPTToDB(string filename, string author, DateTime modified, int count, ref int returnVal, 
+        public PPTInfo AddPPTToDB(string filename, string author, DateTime modified, int count, ref int pptId, 
             ref List<PPTSlide> listOfSlides)
         {
-            if (returnVal > 0)
+            if (pptId > 0)
             {
-                PPTImager.dbAccess.UpdatePPTInfo(author, modified, count, returnVal);
+                PPTImager.dbAccess.UpdatePPTInfo(author, modified, count, pptId);
                 
-                PPTImager.dbAccess.DeleteSlides(returnVal, ref listOfSlides);
+                PPTImager.dbAccess.DeleteSlides(pptId, ref listOfSlides);
             }
             else
             {
-                returnVal = PPTImager.dbAccess.InsertPPT(filename, author, modified, count, false);
+                pptId = PPTImager.dbAccess.InsertPPT(filename, author, modified, count, false);
             }
-            PPTInfo ppt = new PPTInfo(returnVal, count, filename, author, modified);
+            PPTInfo ppt = new PPTInfo(pptId, count, filename, author, modified);
             return ppt;
         }
 
@@ -134,8 +131,7 @@ namespace ZOOMService.Server.SlideImaging
         public bool DeleteFromPPTDB(string PathLike)
         {
             Log.Echo("########## DeleteFromPPTDB: " + PathLike);
-            int PPTId = 0;
-            PPTId = PPTImager.dbAccess.PPTExists(PathLike);
+            int PPTId = PPTImager.dbAccess.PPTExists(PathLike);
             try{
                 if (PPTId > 0)
                 {
@@ -358,17 +354,17 @@ namespace ZOOMService.Server.SlideImaging
         /// Returns null when the deck cannot be saved or any step fails; errors are logged, not
         /// thrown. The scanned-file counter goes up even on failure.
         /// </summary>
-        public PPTInfo pptThumbnail(FileInfo fi, int returnVal)
+        public PPTInfo pptThumbnail(FileInfo fi, int pptId)
         {
             Go.filesScanned++;
             try
             {
                 String realPPTName = fi.FullName;
-                PPTInfo PPTID = null;
+                PPTInfo pptInfo = null;
 
                 try
                 {
-                    PPTID = DoAsposeSave(realPPTName, fi.LastWriteTimeUtc, returnVal);
+                    pptInfo = DoAsposeSave(realPPTName, fi.LastWriteTimeUtc, pptId);
                 }
                 catch (System.Exception e)
                 {
@@ -389,7 +385,7 @@ namespace ZOOMService.Server.SlideImaging
                     DeleteFile(file);
                 }
 
-                return (PPTID);
+                return (pptInfo);
             }
             catch (OleDbException ex)
             {
@@ -414,25 +410,25 @@ namespace ZOOMService.Server.SlideImaging
         }
 
         /// <summary>
-        /// returnVal is the existing deck ID, or 0 to create a placeholder row first, so a deck
+        /// pptId is the existing deck ID, or 0 to create a placeholder row first, so a deck
         /// that fails to open still has a row to attach the error slide to.
         /// </summary>
-        private PPTInfo DoAsposeSave(String realPPTName, DateTime modifiedDateTime, int returnVal)
+        private PPTInfo DoAsposeSave(String realPPTName, DateTime modifiedDateTime, int pptId)
         {
             // server kickoff 
-            MonitorFileCBClient asp = new MonitorFileCBClient();
+            MonitorFileCBClient monitor = new MonitorFileCBClient();
 
             try
             {
                 // A failure to reach the monitor service is ignored, so indexing continues without
                 // it.
-                asp.Start();
+                monitor.Start();
             }
             catch (Exception e)
             {}  
 
 
-            PPTInfo pptid = null;
+            PPTInfo pptInfo = null;
 
             List<PPTSlide> oldSlides = new List<PPTSlide>();
 
@@ -441,9 +437,9 @@ namespace ZOOMService.Server.SlideImaging
             int slideId = 0;
             int slideNo = 0;
 
-            if (returnVal == 0)
+            if (pptId == 0)
             {
-                returnVal = AddPPTToDBDummy(realPPTName, "", modifiedDateTime, 0);
+                pptId = AddPPTToDBDummy(realPPTName, "", modifiedDateTime, 0);
             }
 
             Aspose.Slides.Presentation pres = null;
@@ -466,31 +462,31 @@ namespace ZOOMService.Server.SlideImaging
 
                 // A deck that cannot be opened is stored with a count of 1 and a single error
                 // slide, which is added only if FileError.png is present in the working directory.
-                pptid = AddPPTToDB(realPPTName, PPTAuthor, modifiedDateTime, 1, ref returnVal, ref oldSlides);
+                pptInfo = AddPPTToDB(realPPTName, PPTAuthor, modifiedDateTime, 1, ref pptId, ref oldSlides);
 
                 if (File.Exists("FileError.png"))
                 {
-                    int indexexc = AddUniqueSlideToPPTDB(0, pptid.PPTId, 0, "", "Failed",
+                    int indexexc = AddUniqueSlideToPPTDB(0, pptInfo.PPTId, 0, "", "Failed",
                     "PPT Failed", "FileError.png", ref oldSlides);
                     Log.Echo("PPT FAILED U: " + indexexc.ToString() + " L:" + "0");
                 }
                 try
                 {
-                    asp.End();
-                    asp.Close();
+                    monitor.End();
+                    monitor.Close();
                 }
                 catch (Exception x)
                 { }
 
 
-                return pptid;
+                return pptInfo;
             }
             
             // server kickoff
             try
             {
-                asp.End();
-                asp.Close();
+                monitor.End();
+                monitor.Close();
             }
             catch(Exception e)
             { }  
@@ -499,12 +495,12 @@ namespace ZOOMService.Server.SlideImaging
             // oldSlides is refilled by AddPPTToDB with the slides it deletes, so
             // AddUniqueSlideToPPTDB can find previous UIDs by slide ID.
             oldSlides = new List<PPTSlide>();
-            pptid = AddPPTToDB(realPPTName, PPTAuthor, modifiedDateTime, TotalSlides, ref returnVal, ref oldSlides);
+            pptInfo = AddPPTToDB(realPPTName, PPTAuthor, modifiedDateTime, TotalSlides, ref pptId, ref oldSlides);
            
             // Now for each slide do a pptThumbnail
             IndexerQueue.cpulimiter.Throttle(5);
 
-            if (pptid != null)
+            if (pptInfo != null)
             
             {
                 // note the slideID (the application ID) is not the slideNumber ( the property SlideNumber) - 
@@ -583,7 +579,7 @@ namespace ZOOMService.Server.SlideImaging
                             ResizeImage(thumbnail, 720, 540);
                             int index = AddUniqueSlideToPPTDB(
                                 slideId,        
-                                pptid.PPTId,         
+                                pptInfo.PPTId,         
                                 slideNo,         
                                 comments,        
                                 notes,       
@@ -604,7 +600,7 @@ namespace ZOOMService.Server.SlideImaging
                             {
                                 int index = AddUniqueSlideToPPTDB(
                                               slideId,       
-                                              pptid.PPTId,        
+                                              pptInfo.PPTId,        
                                               slideNo,        
                                               comments,        
                                               notes,      
@@ -619,7 +615,7 @@ namespace ZOOMService.Server.SlideImaging
                 }
             }
 
-            return (pptid);
+            return (pptInfo);
         }
 
         #region ResizeImage
@@ -631,8 +627,8 @@ namespace ZOOMService.Server.SlideImaging
         /// </summary>
         public void ResizeImage(Image FullsizeImage, int MaxWidth, int MaxHeight)
         {
-            float canvasRatio = (float)MaxWidth / (float)MaxHeight;
-            float originalRatio = (float)FullsizeImage.Width / (float)FullsizeImage.Height;
+            float canvasRatio = (float)MaxWidth / MaxHeight;
+            float originalRatio = (float)FullsizeImage.Width / FullsizeImage.Height;
 
             int width = MaxWidth;
             int height = MaxHeight;
