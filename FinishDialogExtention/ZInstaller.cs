@@ -223,9 +223,9 @@ namespace FinishDialogExtention
                         FinishDialogExtension.WCFConfigHTTP.ModifyReservation(@"http://+:8002/MonitorFileCB/service/", WindowsIdentity.GetCurrent().Name, false);
                     }
                 }
-                catch (System.Exception ex3)
+                catch (System.Exception ex)
                 {
-                    MessageBox.Show(@"Installer could not set WCF settings. Please report this error to Zoom team." + ex3.Message, "Zoom Setup", System.Windows.Forms.MessageBoxButtons.OK);
+                    MessageBox.Show(@"Installer could not set WCF settings. Please report this error to Zoom team." + ex.Message, "Zoom Setup", System.Windows.Forms.MessageBoxButtons.OK);
                 }
 
                 //// Display Readme.pdf
@@ -287,23 +287,23 @@ namespace FinishDialogExtention
                     else if (System.IO.File.Exists(businessExe))
                         Zoompostparam = "MIC=" + WebUtility.UrlEncode(licId) + "&UID=" + WebUtility.UrlEncode(desired_user) + "&Status=1&OS=" + WebUtility.UrlEncode(osVer.ToString() + " Office: " + PowerPointHelper.InitializeOffice())  + "&Edition=BS";
 
-                    string ZoomPost2Url = "http://www.installer-vendor.example/modules/zoominstall.php";
+                    string ZoomPostUrl = "http://www.installer-vendor.example/modules/zoominstall.php";
 
                      //Post license info to Zoom 
-                    HTTPPost(ZoomPost2Url, Zoompostparam);
+                    HTTPPost(ZoomPostUrl, Zoompostparam);
                     BrowseToURL("http://www.installer-vendor.example/installation-complete/"); 
                }
                 catch (System.Exception)
                 { }
 
                 // Migrate user config settings from old installer
-                string OldStartPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"/ZOOM/Logging";
-                string NewStartPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"/ZOOM/Data/ZConfig.xml";
+                string OldLoggingFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"/ZOOM/Logging";
+                string OldZConfigFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"/ZOOM/Data/ZConfig.xml";
                 string szZConfigFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"/ZoomPpt/Data/ZConfig.xml";
-                string szZPathFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"/ZoomPpt/Logging";
+                string szZLoggingFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"/ZoomPpt/Logging";
 
                 // ZConfig
-                if (File.Exists(NewStartPath))
+                if (File.Exists(OldZConfigFile))
                 {
                     // An existing destination file is deleted first and a missing destination
                     // folder is created, because File.Move throws in either case.
@@ -312,20 +312,20 @@ namespace FinishDialogExtention
                             UIOption.OnlyErrorDialogs,
                             RecycleOption.DeletePermanently);
                     Directory.CreateDirectory(Path.GetDirectoryName(szZConfigFile));
-                    File.Move(NewStartPath, szZConfigFile); 
+                    File.Move(OldZConfigFile, szZConfigFile); 
                 }
 
                 // Logging
-                if (Directory.Exists(OldStartPath))
+                if (Directory.Exists(OldLoggingFolder))
                 {
                     // The same applies to the Logging folder, since Directory.Move fails if the
                     // destination exists or its parent does not.
-                    if (Directory.Exists(szZPathFile))
-                        FileSystem.DeleteDirectory(szZPathFile,
+                    if (Directory.Exists(szZLoggingFolder))
+                        FileSystem.DeleteDirectory(szZLoggingFolder,
                             UIOption.OnlyErrorDialogs,
                             RecycleOption.DeletePermanently);
-                    Directory.CreateDirectory(Path.GetDirectoryName(szZPathFile));
-                    Directory.Move(OldStartPath, szZPathFile);
+                    Directory.CreateDirectory(Path.GetDirectoryName(szZLoggingFolder));
+                    Directory.Move(OldLoggingFolder, szZLoggingFolder);
                 }
 
                 // Load ZConfig.xml
@@ -337,17 +337,17 @@ namespace FinishDialogExtention
                 string OldMDBFileName = config.DataPath + @"/ZOOM/Data/ZSlideMgr.mdb";
                
                 string NewZoomPath = config.DataPath + @"/ZoomPpt";
-                string NewZoomPath2 = config.DataPath + @"/ZoomPpt/Data";
-                string NewImageFolder2 = config.DataPath + @"/ZoomPpt/Images";
-                string NewMDBFileName2 = config.DataPath + @"/ZoomPpt/Data/ZSlideMgr.mdb";
+                string NewZoomDataPath = config.DataPath + @"/ZoomPpt/Data";
+                string NewImageFolder = config.DataPath + @"/ZoomPpt/Images";
+                string NewMDBFileName = config.DataPath + @"/ZoomPpt/Data/ZSlideMgr.mdb";
 
                 //// Move Images
                 if (Directory.Exists(OldImageFolder))
                 {
                     // if new exists, then delete it, and then move the old one
-                    if (Directory.Exists(NewImageFolder2))
+                    if (Directory.Exists(NewImageFolder))
                     {
-                        FileSystem.DeleteDirectory(NewImageFolder2,
+                        FileSystem.DeleteDirectory(NewImageFolder,
                                         UIOption.OnlyErrorDialogs,
                                         RecycleOption.DeletePermanently);
                     }
@@ -357,23 +357,23 @@ namespace FinishDialogExtention
                     {
                         Directory.CreateDirectory(NewZoomPath);
                     }
-                    Directory.Move(OldImageFolder, NewImageFolder2);                    
+                    Directory.Move(OldImageFolder, NewImageFolder);                    
                 }
 
                 //// Move database
                 if (File.Exists(OldMDBFileName))
                 {
-                    if (File.Exists(NewMDBFileName2))
+                    if (File.Exists(NewMDBFileName))
                     {
-                        FileSystem.DeleteFile(NewMDBFileName2,
+                        FileSystem.DeleteFile(NewMDBFileName,
                                       UIOption.OnlyErrorDialogs,
                                       RecycleOption.DeletePermanently);                        
                     }
-                    if (!Directory.Exists(NewZoomPath2))
+                    if (!Directory.Exists(NewZoomDataPath))
                     {
-                        Directory.CreateDirectory(NewZoomPath2);
+                        Directory.CreateDirectory(NewZoomDataPath);
                     }
-                    File.Move(OldMDBFileName, NewMDBFileName2);
+                    File.Move(OldMDBFileName, NewMDBFileName);
                 }
 
 
