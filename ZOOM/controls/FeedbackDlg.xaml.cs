@@ -164,9 +164,9 @@ namespace ZOOM.controls
 
 				System.Windows.MessageBox.Show("Please close this window ONLY after sending the feedback email to the Zoom team. \nOtherwise the feedback email will not be sent successfully.", "Zoom", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
 			}
-			catch (Exception ex1)
+			catch (Exception ex)
 			{
-				System.Windows.MessageBox.Show("Zoom could not send the feedback email. \nPlease contact the Zoom team at feedback@feedback-desk.example for further assistance. \n Error: " + ex1.Message + "\n" + ex1.StackTrace, "Zoom", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+				System.Windows.MessageBox.Show("Zoom could not send the feedback email. \nPlease contact the Zoom team at feedback@feedback-desk.example for further assistance. \n Error: " + ex.Message + "\n" + ex.StackTrace, "Zoom", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
 			}
 			// The dialog closes whether the mail opened or failed.
 			Close();
@@ -203,25 +203,25 @@ namespace ZOOM.controls
 
 		public void SaveScreen()
 		{
-			System.Diagnostics.Process pptProc = null;
+			System.Diagnostics.Process zoomProc = null;
 			try
 			{
 				// Only the first process with this name is used. If none is running, no screenshot
 				// is taken and strTempPath stays null, so btnOK_Click attaches no image.
-				pptProc = System.Diagnostics.Process.GetProcessesByName("ZoomBusiness")[0];
+				zoomProc = System.Diagnostics.Process.GetProcessesByName("ZoomBusiness")[0];
 			}
 			catch (IndexOutOfRangeException)
 			{
 				return;
 			}
-			SetForegroundWindow(pptProc.MainWindowHandle);
-			ShowWindow(pptProc.MainWindowHandle, SW_RESTORE);
+			SetForegroundWindow(zoomProc.MainWindowHandle);
+			ShowWindow(zoomProc.MainWindowHandle, SW_RESTORE);
 			// The one-second pause gives the restored window time to repaint before its pixels are
 			// copied.
 			System.Threading.Thread.Sleep(1000);
 
 			Rect rect = new Rect();
-			IntPtr hresult = GetWindowRect(pptProc.MainWindowHandle, ref rect);
+			IntPtr hresult = GetWindowRect(zoomProc.MainWindowHandle, ref rect);
 			// A process without a main window has no rectangle to copy, so no screenshot is taken.
 			if (hresult == IntPtr.Zero) {
 				return;
